@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
+using melriFen;
 
 namespace briveRio
 {

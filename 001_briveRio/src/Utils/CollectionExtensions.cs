@@ -26,5 +26,13 @@ namespace briveRio.Utils
 				collection.Add(item);
 			}
 		}
+
+		public static void ForEach<T>(this ObservableCollection<T> collection, System.Action<T> action)
+		{
+			foreach (T item in collection)
+			{
+				action(item);
+			}
+		}
 	}
 }
