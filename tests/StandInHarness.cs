@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net;
+using DeviceStandIn;
+using melriFen;
+using Xunit;
+
+// The tests open the discovery ports, so none may run beside another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace briveRio.Tests
+{
+    /// <summary>
+    /// The stand-in devices and a discovery on 127.0.0.1 wired as MainWindow wires it.
+    /// </summary>
+    sealed class StandInHarness : IDisposable
+    {
+        public DeviceStandIn.DeviceStandIn StandIn;
+        public readonly talronorDevicesDiscovery Discovery = new talronorDevicesDiscovery { CurrentAddress = IPAddress.Loopback };
+        public readonly BlockingCollection<talronorDevice> Discovered = new BlockingCollection<talronorDevice>();
+        public readonly BlockingCollection<talronorDevice> Updated = new BlockingCollection<talronorDevice>();
+        public readonly List<string> Errors = new List<string>();
+
+        public StandInHarness(bool startStandIn = true)
+        {
+            Discovery.DeviceDiscovered += (sender, device) => Discovered.Add(device);
+            Discovery.DeviceUpdated += (sender, device) => Updated.Add(device);
+            Discovery.CommunicationError += (sender, error) => Errors.Add(error);
+            Discovery.Error += (sender, args) => Errors.Add(args.Message);
+            if (startStandIn)
+                StandIn = new DeviceStandIn.DeviceStandIn();
+        }
+
+        public talronorDevice Next()
+        {
+            talronorDevice device;
+            Assert.True(Discovered.TryTake(out device, 5000), "no device came");
+            return device;
+        }
+
+        /// <summary>
+        /// Starts discovery and returns every stand-in device by its moniker.
+        /// </summary>
+        public Dictionary<string, talronorDevice> DiscoverAll()
+        {
+            Discovery.StartDiscovery();
+            var devices = new Dictionary<string, talronorDevice>();
+            while (devices.Count < StandIn.Devices.Count)
+            {
+                talronorDevice device = Next();
+                devices[device.Moniker] = device;
+            }
+            return devices;
+        }
+
+        public void Dispose()
+        {
+            Discovery.Dispose();
+            if (StandIn != null)
+                StandIn.Dispose();
+        }
+    }
+}
