@@ -565,9 +565,9 @@ namespace briveRio
                 {
                     addresses.Clear();
                     addresses.AddRange(dialog.Addresses);
-                    addresses.ForEach(address => PokeAddress(address));
-
-                    var enabledAddress = addresses.Select(address => IPAddress.Parse(address));
+                    // Pokes each entry once; an entry that does not resolve gives null, which
+                    // matches no resolved address.
+                    var enabledAddress = addresses.Select(address => PokeAddress(address)).ToList();
                     // Except is deferred and re-runs on each enumeration. ToArray takes a snapshot
                     // before DeletePokedEntries removes items from the list that the query reads.
                     var disabledAddresses = _pokedAddressesResolved.Except(enabledAddress);
