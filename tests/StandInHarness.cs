@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using DeviceStandIn;
 using melriFen;
@@ -52,6 +53,27 @@ namespace briveRio.Tests
                 devices[device.Moniker] = device;
             }
             return devices;
+        }
+
+        /// <summary>
+        /// A talronorDevice read from a stand-in device's description, as discovery reads it.
+        /// </summary>
+        public static talronorDevice Read(DeviceStandIn.Device device, talronorDevicesDiscovery discovery = null)
+        {
+            return new talronorDevice(discovery, new BinaryReader(new MemoryStream(device.Description()), Protocol.Cp1252), Protocol.ProtocolVersion);
+        }
+
+        /// <summary>
+        /// Property records followed by the terminator.
+        /// </summary>
+        public static BinaryReader Records(params Field[] fields)
+        {
+            var stream = new MemoryStream();
+            var writer = new BinaryWriter(stream, Protocol.Cp1252);
+            foreach (Field field in fields)
+                field.Write(writer);
+            writer.Write((byte)0);
+            return new BinaryReader(new MemoryStream(stream.ToArray()), Protocol.Cp1252);
         }
 
         public void Dispose()

@@ -91,6 +91,8 @@ namespace briveRio
             // each detection start.
             _listviewTimer.Stop();
             InitializeComponent();
+            // The single-device view raises OnAddColumn, which bubbles up to the window.
+            AddHandler(UserControls.SingleDeviceSelectedControl.AddColumnEvent, new RoutedEventHandler(singleUserControl_AddColumn));
             // Seeded from the property default of true, so the first timer tick triggers a refresh
             // only if the network was down.
             _lastNetworkAvailability = IsNetworkAvailable;
@@ -271,8 +273,8 @@ namespace briveRio
 
             var colWidth = settings.ColumnWidths;
             var count = 0;
-            // Widths are applied by position: the Type column first, then the property columns in
-            // saved order. Surplus widths are ignored, and columns without a width keep their
+            // Widths are applied by position: the fixed columns first (Type to Mac Address), then
+            // the property columns in saved order. Surplus widths are ignored, and columns without a width keep their
             // default.
             foreach (var width in colWidth)
             {

@@ -23,6 +23,7 @@ namespace briveRio
 		private static readonly Type[] s_knownTypes =
 		{
 			typeof(List<talronorSearchMask>),
+			typeof(talronorSearchField),
 			typeof(List<string>),
 			typeof(List<int>),
 			typeof(Point),
@@ -146,7 +147,7 @@ namespace briveRio
 			{
 				using (var stream = new FileStream(FileName, FileMode.Open, FileAccess.Read))
 				{
-					var serializer = new DataContractSerializer(typeof(Settings), s_knownTypes);
+					var serializer = new DataContractSerializer(typeof(Settings), s_knownTypes, int.MaxValue, false, true, null);
 					// Read replaces the instance, so references to the old Instance do not see
 					// loaded values.
 					s_instance = (Settings)serializer.ReadObject(stream);
@@ -166,7 +167,7 @@ namespace briveRio
 				// partial, and errors are discarded.
 				using (var stream = new FileStream(FileName, FileMode.Create, FileAccess.ReadWrite))
 				{
-					var serializer = new DataContractSerializer(typeof(Settings), s_knownTypes);
+					var serializer = new DataContractSerializer(typeof(Settings), s_knownTypes, int.MaxValue, false, true, null);
 					serializer.WriteObject(stream, s_instance);
 				}
 			}

@@ -66,6 +66,7 @@ namespace briveRio.UserControls
             propertyGrid.ContextMenu.MenuItems.Add(new System.Windows.Forms.MenuItem("Add Column", addColumnMenuItem_Click));
             // Kept so that the enabled state of this entry can be changed later.
             _addColumnMenuItem = propertyGrid.ContextMenu.MenuItems[0];
+            propertyGrid.ContextMenu.Popup += ContextMenu_Popup;
 
             // The Defaults button is shown only if the defaults file exists when the control is
             // created.
