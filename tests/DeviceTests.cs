@@ -45,7 +45,7 @@ namespace briveRio.Tests
                 Assert.Equal("Online", virtualDevice["Detection State"]);
                 Assert.Equal("Studio Panel", virtualDevice.Moniker);
                 Assert.Equal("Studio A", virtualDevice["Owner"]);
-                Assert.Equal(1, discovery.Devices.Count);
+                Assert.Single(discovery.Devices);
             }
             finally
             {
