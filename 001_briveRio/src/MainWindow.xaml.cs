@@ -274,8 +274,8 @@ namespace briveRio
             var colWidth = settings.ColumnWidths;
             var count = 0;
             // Widths are applied by position: the fixed columns first (Type to Mac Address), then
-            // the property columns in saved order. Surplus widths are ignored, and columns without a width keep their
-            // default.
+            // the property columns in saved order. Surplus widths are ignored, and columns without
+            // a width keep their default.
             foreach (var width in colWidth)
             {
                 if (count >= gridView.Columns.Count)

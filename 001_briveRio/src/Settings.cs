@@ -18,7 +18,8 @@ namespace briveRio
 	{
 		/// <summary>
 		/// DataContractSerializer needs these field types declared to read and write the
-		/// ISerializable values.
+		/// ISerializable values. Each search field points back to its mask, so the serializers
+		/// preserve object references.
 		/// </summary>
 		private static readonly Type[] s_knownTypes =
 		{
