@@ -68,12 +68,7 @@ namespace briveRio.Tests
         /// </summary>
         public static BinaryReader Records(params Field[] fields)
         {
-            var stream = new MemoryStream();
-            var writer = new BinaryWriter(stream, Protocol.Cp1252);
-            foreach (Field field in fields)
-                field.Write(writer);
-            writer.Write((byte)0);
-            return new BinaryReader(new MemoryStream(stream.ToArray()), Protocol.Cp1252);
+            return new BinaryReader(new MemoryStream(DeviceStandIn.Device.Records(fields)), Protocol.Cp1252);
         }
 
         public void Dispose()

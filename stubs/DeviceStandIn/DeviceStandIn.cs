@@ -135,9 +135,13 @@ namespace DeviceStandIn
 			lock (this) return Records(_fields);
 		}
 
-		public byte[] TypeRecords()
+		/// <summary>
+		/// The device's Mac Address record, then the given records: the form of type info and of
+		/// an update.
+		/// </summary>
+		public byte[] MacAndRecords(IEnumerable<Field> fields)
 		{
-			lock (this) return Records(new[] { _fields.First(f => f.Id == FieldMac) }.Concat(TypeInfo));
+			lock (this) return Records(new[] { _fields.First(f => f.Id == FieldMac) }.Concat(fields));
 		}
 
 		/// <summary>
@@ -172,7 +176,10 @@ namespace DeviceStandIn
 			return received;
 		}
 
-		private static byte[] Records(IEnumerable<Field> fields)
+		/// <summary>
+		/// The records, then the terminator.
+		/// </summary>
+		public static byte[] Records(IEnumerable<Field> fields)
 		{
 			var stream = new MemoryStream();
 			var writer = new BinaryWriter(stream, Protocol.Cp1252);
@@ -294,17 +301,12 @@ namespace DeviceStandIn
 					case Protocol.Detect:
 						break;
 					case Protocol.RequestTypeInfo:
-						Send(device, replyTo, Protocol.Reply(transactionId, Protocol.FlagTypeInfo, device.TypeRecords()));
+						Send(device, replyTo, Protocol.Reply(transactionId, Protocol.FlagTypeInfo, device.MacAndRecords(device.TypeInfo)));
 						continue;
 					case Protocol.SetProperties:
 						// Reports the records it was sent as a trace message, in an update (flags 0).
 						var trace = new Field(0xFE, Field.TypeString, 0, "Trace", "Received: " + string.Join(", ", device.Apply(payload)));
-						var update = new MemoryStream();
-						var writer = new BinaryWriter(update, Protocol.Cp1252);
-						new Field(Device.FieldMac, Field.TypeMacAddress, Field.FlagReadOnly, "Mac Address", device.Mac).Write(writer);
-						trace.Write(writer);
-						writer.Write((byte)0);
-						Send(device, replyTo, Protocol.Reply(transactionId, 0, update.ToArray()));
+						Send(device, replyTo, Protocol.Reply(transactionId, 0, device.MacAndRecords(new[] { trace })));
 						break;
 					case Protocol.SetMac:
 						device.Mac = payload.Take(6).ToArray();
