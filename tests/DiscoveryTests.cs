@@ -92,6 +92,26 @@ namespace briveRio.Tests
         }
 
         [Fact]
+        public void ConfigureWithAnInvalidIPAddressAppliesTheOtherRecordsAndTheDeviceStillAnswers()
+        {
+            using (var harness = new StandInHarness())
+            {
+                talronorDevice panel = harness.DiscoverAll()["Studio Panel"];
+
+                // As the property grid does: the rejected text stays, marked modified, and is sent.
+                panel.GetProperty("IP Address").SetValue(panel, "");
+                panel.Location = "Rack 7";
+                panel.Configure();
+
+                Assert.Same(panel, harness.Next());
+                Assert.Equal("Rack 7", panel.Location);
+                Assert.Equal(IPAddress.Parse("127.0.0.2"), harness.StandIn.Devices[0]["IP Address"]);
+                harness.Discovery.PokeAddress(IPAddress.Parse("127.0.0.2"));
+                Assert.Same(panel, harness.Next());
+            }
+        }
+
+        [Fact]
         public void BoolButtonEditorSendsItsFieldToTheDevice()
         {
             using (var harness = new StandInHarness())

@@ -77,7 +77,8 @@ namespace DeviceStandIn
 				case TypeWord: return reader.ReadUInt16();
 				case TypeDword: return reader.ReadUInt32();
 				case TypeString: return reader.ReadString();
-				case TypeIPAddress: return new IPAddress(reader.ReadBytes(4));
+				// Little-endian, so the four bytes keep their order; fewer end the stream.
+				case TypeIPAddress: return new IPAddress(reader.ReadUInt32());
 				case TypeMacAddress: return reader.ReadBytes(6);
 				default: return reader.ReadBoolean();
 			}
@@ -146,8 +147,8 @@ namespace DeviceStandIn
 
 		/// <summary>
 		/// Applies SetProperties records (written without custom names): child records belong to
-		/// the group before them, read-only and unknown fields are left alone. Returns the names of
-		/// the known fields it was sent, applied or not.
+		/// the group before them, read-only and unknown fields and values too short for their type
+		/// are left alone. Returns the names of the known fields it was sent, applied or not.
 		/// </summary>
 		public List<string> Apply(byte[] payload)
 		{
@@ -168,7 +169,16 @@ namespace DeviceStandIn
 					{
 						received.Add(field.Name);
 						if ((field.Flags & Field.FlagReadOnly) == 0)
-							field.Value = field.ReadValue(new BinaryReader(new MemoryStream(payload, pos + 4, length - 4), Protocol.Cp1252));
+						{
+							try
+							{
+								field.Value = field.ReadValue(new BinaryReader(new MemoryStream(payload, pos + 4, length - 4), Protocol.Cp1252));
+							}
+							catch (EndOfStreamException)
+							{
+								// A value shorter than its type: the field keeps its value.
+							}
+						}
 					}
 					pos += length;
 				}
