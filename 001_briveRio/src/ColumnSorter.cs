@@ -124,6 +124,8 @@ namespace briveRio
 		{
 			string sortBy = SelectSortByString(column);
 
+			// A fixed column's sort description would otherwise reorder the sorted collection.
+			CollectionViewSource.GetDefaultView(view).SortDescriptions.Clear();
 			view.SortByProperty(sortBy, (_columnSortDirections[column] == ListSortDirection.Ascending));
 
 			SwitchSortDirection(column);

@@ -457,8 +457,8 @@ namespace briveRio
             gridView.Columns.Remove(col);
 
             var headerContent = header.Content as string;
-            // Takes the first stored entry whose text contains the header text.
-            var colId = _propertyColumnEntrys.Where(column => column.Contains(headerContent)).FirstOrDefault();
+            // Takes the first stored entry whose display name, before the '|', is the header text.
+            var colId = _propertyColumnEntrys.Where(column => column.StartsWith(headerContent + "|")).FirstOrDefault();
 
             _propertyColumnEntrys.Remove(colId);
             _columnSorter.RemoveColumn(headerContent);
@@ -500,13 +500,15 @@ namespace briveRio
                             if (value)
                             {
                                 Settings.Instance.AddPokedAddress(device.IPAddress.ToString());
-                                _pokedAddressesResolved.Add(device.IPAddress);
+                                lock (_lockObject)
+                                    _pokedAddressesResolved.Add(device.IPAddress);
                             }
                             else
                             {
                                 Settings.Instance.PokedAddresses.Remove(device.IPAddress.ToString());
                                 Settings.Instance.PokedAddresses.Remove(device.Data.NetworkName); // backward compatibility with old version. Will not work when duplicate networknames are present.
-                                _pokedAddressesResolved.Remove(device.IPAddress);
+                                lock (_lockObject)
+                                    _pokedAddressesResolved.Remove(device.IPAddress);
                             }
                         }
                     }
@@ -642,8 +644,10 @@ namespace briveRio
 
             if (address != null)
             {
-                if (!_pokedAddressesResolved.Contains(address))
-                    _pokedAddressesResolved.Add(address);
+                // Discovery_DeviceDiscovered reads the list under the same lock on another thread.
+                lock (_lockObject)
+                    if (!_pokedAddressesResolved.Contains(address))
+                        _pokedAddressesResolved.Add(address);
 
                 _discovery.PokeAddress(address);
 
@@ -655,7 +659,8 @@ namespace briveRio
 
         private void DeletePokedEntries(IEnumerable<IPAddress> addresses)
         {
-            _pokedAddressesResolved.RemoveRange(addresses);
+            lock (_lockObject)
+                _pokedAddressesResolved.RemoveRange(addresses);
         }
 
         private void FilterDeviceExecuted(object sender, ExecutedRoutedEventArgs e)

@@ -3,12 +3,13 @@ using System;
 namespace briveRio.Dialogs
 {
 	/// <summary>
-	/// Stored inside the serialized settings as the selected host, so it has to stay serializable.
+	/// A host by IP address and computer name. The settings store the selected host as the fuller
+	/// HostData of DeviceListDialog.xaml.cs.
 	/// </summary>
 	[Serializable]
-	public sealed class HostData
+	public sealed class HostDialogData
 	{
-	   public HostData(string ipAddress, string computerName)
+	   public HostDialogData(string ipAddress, string computerName)
 	   {
 		   IPAddress = ipAddress;
 		   ComputerName = computerName;

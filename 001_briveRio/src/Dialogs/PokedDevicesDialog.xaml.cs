@@ -97,7 +97,7 @@ namespace briveRio.Dialogs
                 fileName = d.FileName;
                 try
                 {
-                    using (var stream = new System.IO.FileStream(fileName, System.IO.FileMode.Open))
+                    using (var stream = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                     {
                         using (var reader = new System.IO.StreamReader(stream))
                         {

@@ -22,8 +22,8 @@ namespace briveRio.UserControls
         /// </summary>
         readonly List<Device> _devices = new List<Device>();
         /// <summary>
-        /// Set by any grid edit and never cleared here, so after the first edit every Return key
-        /// press applies settings to all devices again.
+        /// Set by any grid edit and cleared when the devices are configured, so Return applies
+        /// settings to all devices only after a new edit.
         /// </summary>
         bool _isDirty;
 
@@ -112,6 +112,7 @@ namespace briveRio.UserControls
                 device.Data.Configure();
                 Thread.Sleep(100);
             });
+            _isDirty = false;
         }
 
         private void resetButton_Click(object sender, RoutedEventArgs e)

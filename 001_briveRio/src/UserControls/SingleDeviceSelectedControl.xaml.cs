@@ -111,9 +111,9 @@ namespace briveRio.UserControls
         private static string EscapeRegexOperators(string pattern)
         {
             // Escapes the pattern, then turns "\*" back into ".*". For example "12*" becomes
-            // "12.*", which matches "12" followed by anything. The pattern is not anchored, so it
-            // also matches anywhere inside the string.
-            return Regex.Escape(pattern).Replace("\\*", ".*");
+            // "^12.*$", which matches "12" followed by anything. The pattern is anchored, so it
+            // must match the whole string.
+            return "^" + Regex.Escape(pattern).Replace("\\*", ".*") + "$";
         }
 
 
@@ -249,10 +249,10 @@ namespace briveRio.UserControls
 
         private void propertyTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if(Device != null && !Device.HasValidMacAddress)
+            if(Device != null && !Device.HasValidMacAddress && macTab.Visibility == Visibility.Visible)
             {
-                // While the device has no valid MAC address, every tab change is forced back to
-                // index 2, the MAC tab, which keeps the user there.
+                // While the device has no valid MAC address and the MAC tab is shown, every tab
+                // change is forced back to index 2, the MAC tab, which keeps the user there.
                 propertyTabControl.SelectedIndex = 2;
 
             }

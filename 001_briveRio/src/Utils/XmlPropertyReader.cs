@@ -56,9 +56,10 @@ namespace briveRio.Utils
 
                         talronorProperty property = device.GetProperty(nameProperty);
 
-                        // The reader trusts the name here: an unknown group name passes a null
-                        // property on, which is dereferenced in SetGroupProperties.
-                        SetGroupProperties(nodeChild, property);
+                        // A group name the device doesn't know yields a null property, which is
+                        // skipped like an unknown Property name.
+                        if (property != null)
+                            SetGroupProperties(nodeChild, property);
                     }
                 }
             }

@@ -21,21 +21,27 @@ namespace briveRio.Utils
         }
 
         /// <summary>
-        /// The file is overwritten. On a failure before Close, the writer stays open and the file
-        /// may be left incomplete.
+        /// The file is overwritten. The writer is closed even on a failure, which may leave the
+        /// file incomplete.
         /// </summary>
         public void WritePropertiesIntoFile(talronorDevice device, string filename)
         {
             if (device != null)
             {
                 InitWriter(filename);
-                _writer.WriteStartDocument();
-                // The MAC written here is what the reader checks before applying anything, so a
-                // saved file only loads onto the same device.
-                WriteHead(device.MacAddressString);
-                WriteProperties(ref device);
-                WriteFoot();
-                _writer.Close();
+                try
+                {
+                    _writer.WriteStartDocument();
+                    // The MAC written here is what the reader checks before applying anything, so
+                    // a saved file only loads onto the same device.
+                    WriteHead(device.MacAddressString);
+                    WriteProperties(ref device);
+                    WriteFoot();
+                }
+                finally
+                {
+                    _writer.Close();
+                }
             }
             else
             {
