@@ -213,5 +213,27 @@ namespace briveRio.Tests
                 Assert.Empty(harness.Errors);
             }
         }
+
+        [Fact]
+        public void RepliesTooShortForTheirHeaderAreReportedAndReadingGoesOn()
+        {
+            using (var harness = new StandInHarness())
+            {
+                harness.DiscoverAll();
+                byte[] good = Protocol.Reply(7, Protocol.FlagDescription, harness.StandIn.Devices[0].Description());
+
+                using (var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                {
+                    var rx = new IPEndPoint(IPAddress.Loopback, talronorDevicesDiscovery.PORT_RX);
+                    // More than the reads queued on the socket, so each must queue the next.
+                    for (int i = 0; i < 6; i++)
+                        socket.Send(new byte[] { 0xBC }, 1, rx);
+                    socket.Send(good, good.Length, rx);
+                }
+
+                Assert.Equal("Studio Panel", harness.Next().Moniker);
+                Assert.NotEmpty(harness.Errors);
+            }
+        }
     }
 }

@@ -52,6 +52,7 @@ namespace briveRio.Tests
             Assert.Equal("Moniker: *pan, Location: rack 1", mask.ToString());
             mask.Name = "Panels";
             Assert.Equal("Panels", mask.ToString());
+            Assert.Equal("Panels", mask.Clone().ToString());
             mask.Name = "";
             Assert.Null(mask.Name);
 

@@ -46,6 +46,15 @@ namespace briveRio.Tests
             hexWord.SetValue(null, "BEEF");
             Assert.Equal((byte)0xFF, hexByte.NativeValue);
             Assert.Equal((ushort)0xBEEF, hexWord.NativeValue);
+
+            // A clone is shown and set as text too.
+            talronorProperty byteCopy = (talronorProperty)hexByte.Clone(), wordCopy = (talronorProperty)hexWord.Clone();
+            Assert.Equal(typeof(string), byteCopy.PropertyType);
+            Assert.Equal(typeof(string), wordCopy.PropertyType);
+            byteCopy.SetValue(null, "0A");
+            wordCopy.SetValue(null, "0A0B");
+            Assert.Equal((byte)0x0A, byteCopy.NativeValue);
+            Assert.Equal((ushort)0x0A0B, wordCopy.NativeValue);
         }
 
         [Fact]
@@ -66,6 +75,11 @@ namespace briveRio.Tests
             Assert.Null(talronorValueHolder_MacAddress.ParseMacAddress("00-14-16-0A-0B-0C"));
             Assert.Null(talronorValueHolder_MacAddress.ParseMacAddress("00-13-16-0A-0B"));
             Assert.Null(talronorValueHolder_MacAddress.ParseMacAddress("00-13-16-0A-0B-0C-0D"));
+            Assert.Equal(new byte[] { 0x00, 0x13, 0x16, 0xFF, 0xFF, 0xFF }, talronorValueHolder_MacAddress.ParseMacAddress("00-13-16-FF-FF-FF"));
+            // The parser's number errors come as StringParseException, which the MAC parse catches.
+            Assert.Equal(42, new StringParser(" 42").ReadInteger(true));
+            Assert.Throws<StringParseException>(() => new StringParser("x").ReadInteger(false));
+            Assert.Throws<StringParseException>(() => new StringParser("99999999999").ReadInteger(false));
 
             talronorProperty mac = Read(0x07, 6, 10, 0, 0x00, 0x13, 0x16, 1, 2, 3);
             mac.SetValue(null, "00-13-16-00-00-09");
@@ -84,6 +98,18 @@ namespace briveRio.Tests
             Assert.Equal(0, errors);
             address.SetValue(null, "no address");
             Assert.Equal(1, errors);
+
+            // An octet out of range writes no byte of the value, not the octets before it.
+            address.NativeValue = "10.0.0.300";
+            Assert.Equal(new byte[] { 0x08, 5, 4, 0 }, Write(address));
+        }
+
+        [Fact]
+        public void EnumPropertyMadeFromAValueIsWrittenWithIt()
+        {
+            var mode = new talronorProperty(null, 0x0B, TALRONOR.TypeId.Enum, (byte)2);
+            Assert.Equal(typeof(byte), mode.PropertyType);
+            Assert.Equal(new byte[] { 0x0B, 8, 5, 0, 2 }, Write(mode));
         }
 
         [Fact]

@@ -46,14 +46,15 @@ namespace melriFen
 					number.Append( _string[_index] );
 					_index = _index + 1;
 				}
+
+				// Convert the string to an integer and return it. No digits, or a number too
+				// large for Int32, is wrapped as StringParseException, as in ReadHex.
+				return Int32.Parse( number.ToString() );
 			}
 			catch( Exception e )
 			{
 				throw new StringParseException( e.Message );
 			}
-
-			// Convert the string to an integer and return it.
-			return Int32.Parse( number.ToString() );
 		}
 
 		private bool IsHexChar( char chr )

@@ -345,9 +345,12 @@ namespace melriFen
                 m_oDiscovery = oDiscovery;
                 // Cycles through 0..15. The post-increment hands out the old value, and the wrap
                 // resets the counter after 15 has been given out.
-                m_uTraceColor = s_uLastTraceColor++;
-                if (s_uLastTraceColor == 16)
-                    s_uLastTraceColor = 0;
+                lock (s_oTraceColorSync)
+                {
+                    m_uTraceColor = s_uLastTraceColor++;
+                    if (s_uLastTraceColor == 16)
+                        s_uLastTraceColor = 0;
+                }
 
                 ReadConfiguration(oReader);
             }
@@ -1167,10 +1170,11 @@ namespace melriFen
 											};
 
         /// <summary>
-        /// Shared by all devices without synchronisation across instances. Each constructor only
-        /// locks its own m_oSyncRoot.
+        /// Shared by all devices; constructors change it under s_oTraceColorSync, since each
+        /// m_oSyncRoot guards one instance only.
         /// </summary>
         static byte s_uLastTraceColor = 0;
+        static readonly object s_oTraceColorSync = new object();
         #endregion
 
         #region Constants

@@ -521,69 +521,78 @@ namespace melriFen
 				EndPoint remote = state.RemoteHost;
 				int size = state.Socket.EndReceiveFrom( result, ref remote );
 
-				if ( size > 0 )
+				// A datagram too short for its header, or a malformed update, is reported like a
+				// malformed description, and the next read is still queued below.
+				try
 				{
-					using ( MemoryStream stream = new MemoryStream(state.RxBuffer, 0, size, false) )
+					if ( size > 0 )
 					{
-						using ( BinaryReader reader = new BinaryReader(stream, System.Text.Encoding.GetEncoding( 1252 ) ))
+						using ( MemoryStream stream = new MemoryStream(state.RxBuffer, 0, size, false) )
 						{
-							byte protocolVersion = 0;
-							if ( IsValidResponse( reader, size, ref protocolVersion ))
+							using ( BinaryReader reader = new BinaryReader(stream, System.Text.Encoding.GetEncoding( 1252 ) ))
 							{
-								UInt16 flags = reader.ReadUInt16();
-
-								// A reply with the no-broadcast flag set carries a full device
-								// description; any other reply is a property update whose first
-								// property names the device.
-								if ( 0 != (flags & talronorDevicesDiscovery.DISCOVER_FlagNoBroadcast) )
+								byte protocolVersion = 0;
+								if ( IsValidResponse( reader, size, ref protocolVersion ))
 								{
-									talronorDevice device = null;
-									try
-									{
-										device = new talronorDevice( state.Parent, reader, protocolVersion );
-									}
-									catch (Exception e)
-									{
-										state.Parent.OnError(new ErrorArgs(e.Message, e));
-									}
+									UInt16 flags = reader.ReadUInt16();
 
-									if (device != null)
+									// A reply with the no-broadcast flag set carries a full device
+									// description; any other reply is a property update whose first
+									// property names the device.
+									if ( 0 != (flags & talronorDevicesDiscovery.DISCOVER_FlagNoBroadcast) )
 									{
-										// A device reporting IPAddress.Any has no address to
-										// query, so the type info request is skipped.
-										if (device.NeedsTypeInfo && !(device.IPAddress.Equals(IPAddress.Any)))
+										talronorDevice device = null;
+										try
 										{
-											state.Parent.RequestTypeInfo(device.IPAddress);
+											device = new talronorDevice( state.Parent, reader, protocolVersion );
+										}
+										catch (Exception e)
+										{
+											state.Parent.OnError(new ErrorArgs(e.Message, e));
 										}
 
-										talronorDevice temp = state.Parent.AddDevice(device);		// Add the received device to the list, but may as well get it back
-										// AddDevice returns the existing entry for a repeat, so
-										// the reference comparison tells whether this device is
-										// new.
-										state.Parent.RaiseDeviceDiscovered(temp, (temp == device));	// compare and raise the notification with the new device
-									}
-								}
-								else
-								{
-									// Handle the item.
-									talronorProperty prop = null;
-									try
-									{
-										prop = talronorProperty.FromReader(null, reader, Resources.Strings["General"]);
-									}
-									catch (Exception e)
-									{
-										state.Parent.OnError(new ErrorArgs(e.Message, e));
-									}
+										if (device != null)
+										{
+											// A device reporting IPAddress.Any has no address to
+											// query, so the type info request is skipped.
+											if (device.NeedsTypeInfo && !(device.IPAddress.Equals(IPAddress.Any)))
+											{
+												state.Parent.RequestTypeInfo(device.IPAddress);
+											}
 
-									if (prop != null) {
-										if (prop.Name == "Mac Address")
-											state.Parent.UpdateDevice( (byte[])prop.NativeValue, reader, (0 != (flags & talronorDevicesDiscovery.DISCOVER_FlagNewResponsePort)) );
+											talronorDevice temp = state.Parent.AddDevice(device);		// Add the received device to the list, but may as well get it back
+											// AddDevice returns the existing entry for a repeat, so
+											// the reference comparison tells whether this device is
+											// new.
+											state.Parent.RaiseDeviceDiscovered(temp, (temp == device));	// compare and raise the notification with the new device
+										}
+									}
+									else
+									{
+										// Handle the item.
+										talronorProperty prop = null;
+										try
+										{
+											prop = talronorProperty.FromReader(null, reader, Resources.Strings["General"]);
+										}
+										catch (Exception e)
+										{
+											state.Parent.OnError(new ErrorArgs(e.Message, e));
+										}
+
+										if (prop != null) {
+											if (prop.Name == "Mac Address")
+												state.Parent.UpdateDevice( (byte[])prop.NativeValue, reader, (0 != (flags & talronorDevicesDiscovery.DISCOVER_FlagNewResponsePort)) );
+										}
 									}
 								}
 							}
 						}
 					}
+				}
+				catch (Exception e)
+				{
+					state.Parent.OnError(new ErrorArgs(e.Message, e));
 				}
 
 				// We want to reuse this AsyncArgs for another transaction.
@@ -609,6 +618,9 @@ namespace melriFen
 		// This creates the device discovery exchange
 		private void QueueRead( byte transactionID )
 		{
+			// An earlier QueueRead of the same StartReceive may have disposed the sockets.
+			if ( _socketTx == null ) return;
+
 			ReceiveState state = new ReceiveState();
 			state.Parent = this;
 			// The Tx socket is read as well, since devices may reply to the sending port as well
@@ -632,9 +644,10 @@ namespace melriFen
 			}
 			catch ( InvalidOperationException e )
 			{
-				// InvalidOperationException disposes the sockets; the socket read that follows
-				// then fails on the closed socket.
+				// InvalidOperationException disposes the sockets, so no read is queued on the
+				// receive socket.
 				RaiseCommunicationError( e.Message, true );
+				return;
 			}
 
 			// Setup the read on the receive socket

@@ -62,7 +62,7 @@ namespace melriFen
 			//  Otherwise, do the best we can and return 
 			foreach (string sName in _typeInfos.Keys)
 			{
-				return sName;	//  Return first value
+				return _typeInfos[sName];	//  Return first value
 			}
 			return null;
 		}

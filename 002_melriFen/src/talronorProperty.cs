@@ -915,6 +915,11 @@ namespace melriFen
 			{
 				m_bNeedsTypeInfo = info.GetBoolean("NeedsTypeInfo");
 			}
+			// Version 3 keeps the record flags, so IsGroup and IsChild survive the round trip.
+			if (uVersion >= 3)
+			{
+				m_fFlags = info.GetByte("Flags");
+			}
 		}
 
 		/// <summary>
@@ -926,7 +931,7 @@ namespace melriFen
 		public void GetObjectData( SerializationInfo info, StreamingContext context )
 		{
 			//	Version 1
-			byte uVersion = 2;
+			byte uVersion = 3;
 			info.AddValue( "Version", uVersion );
 			info.AddValue( "OwnerType", m_oOwner.GetType() );
 			// Serializing the owner also pulls the whole device into the stream.
@@ -938,6 +943,9 @@ namespace melriFen
 
 			//	Version 2
 			info.AddValue( "NeedsTypeInfo", m_bNeedsTypeInfo );
+
+			//	Version 3
+			info.AddValue( "Flags", m_fFlags );
 		}
 
 		#endregion

@@ -553,6 +553,7 @@ namespace melriFen
 		public talronorSearchMask(talronorSearchMask oPeer)
 		{
 			m_aProperties = new PropertyDescriptorCollection(null);
+			m_sName = oPeer.m_sName;
 
 			// Each field is cloned, so edits to the copy never reach the original mask. The clones
 			// keep the old field's owner, which is still the original mask.

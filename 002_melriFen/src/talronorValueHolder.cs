@@ -403,9 +403,11 @@ namespace melriFen
 		{
 			byte uVersion = info.GetByte("Byte.Version");
 
-			// Always restored as byte even when Hex is set, unlike Read, which reports string for
-			// hex fields.
-			m_tType = typeof(byte);
+			// Restored as Read sets it: string for hex fields, byte otherwise.
+			if((m_fFlags & TALRONOR.FieldFlags.Hex) != 0)
+				m_tType = typeof(string);
+			else
+				m_tType = typeof(byte);
 			m_oValue = info.GetByte("Value");
 		}
 		
@@ -688,7 +690,10 @@ namespace melriFen
 		{
 			byte uVersion = info.GetByte("Word.Version");
 
-			m_tType = typeof(ushort);
+			if((m_fFlags & TALRONOR.FieldFlags.Hex) != 0)
+				m_tType = typeof(string);
+			else
+				m_tType = typeof(ushort);
 			m_oValue = info.GetUInt16("Value");
 		}
 		

@@ -56,6 +56,9 @@ namespace melriFen
         public talronorValueHolder_Enum (byte uTypeId, byte fFlags, object oValue) :
             base (uTypeId, fFlags)
         {
+            // Held as Read holds it: a byte, typed byte until an enum type is found.
+            m_tType = typeof (byte);
+            m_oValue = Convert.ToByte (oValue);
         }
         //----------------------------------------
         /// <summary>

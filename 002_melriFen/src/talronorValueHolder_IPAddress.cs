@@ -66,19 +66,17 @@ namespace melriFen
         /// </summary>
         public override void Write (BinaryWriter oWriter)
         {
-            // Parse failures are swallowed, so an octet such as "256" or "a" may stop the write
-            // after some bytes have already gone out.
+            // All four octets are parsed before any is written, so an octet such as "256" or "a"
+            // writes no byte at all. Validate rejects such a value when it is set.
             try
             {
-                // A value without exactly four dot-separated parts writes nothing, which leaves
-                // the TLV shorter than the four bytes Read expects.
+                // A value without exactly four dot-separated parts writes nothing either; the
+                // record's length then counts its header alone.
                 string[] aValues = ((string) m_oValue).Split ('.');
                 if (aValues.Length == 4)
                 {
-                    oWriter.Write (byte.Parse (aValues[0]));
-                    oWriter.Write (byte.Parse (aValues[1]));
-                    oWriter.Write (byte.Parse (aValues[2]));
-                    oWriter.Write (byte.Parse (aValues[3]));
+                    oWriter.Write (new byte[] { byte.Parse (aValues[0]), byte.Parse (aValues[1]),
+                                                byte.Parse (aValues[2]), byte.Parse (aValues[3]) });
                 }
             }
             catch (ArgumentNullException) {}
@@ -108,7 +106,8 @@ namespace melriFen
         /// </returns>
         public static bool IsValidIPAddress(string sAddress)
         {
-            return Regex.IsMatch(sAddress, @"\b\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}\b");
+            // The whole string must be four decimal octets of at most 255, as Write needs them.
+            return Regex.IsMatch(sAddress, @"^((25[0-5]|2[0-4]\d|[01]?\d?\d)\.){3}(25[0-5]|2[0-4]\d|[01]?\d?\d)$");
         }
 
         #region ISerializable Members

@@ -174,17 +174,16 @@ namespace melriFen
                         if ((aMacAddress[2] = (byte) oParser.ReadHex (false)) == 0x16 &&
                             oParser.ReadChar (false) == '-')
                         {
-                            // Casting to byte makes the value at most 0xFF, so these tests only
-                            // reject an octet equal to FF, such as "00-13-16-FF-01-02".
-                            if ((aMacAddress[3] = (byte)oParser.ReadHex (false)) < 0xFF &&
+                            // The last three octets may hold any value, FF included.
+                            if ((aMacAddress[3] = (byte)oParser.ReadHex (false)) <= 0xFF &&
                                 oParser.ReadChar (false) == '-')
                             {
-                                if ((aMacAddress[4] = (byte) oParser.ReadHex (false)) < 0xFF &&
+                                if ((aMacAddress[4] = (byte) oParser.ReadHex (false)) <= 0xFF &&
                                     oParser.ReadChar (false) == '-')
                                 {
                                     // The parser index must reach the end of the string, so
                                     // trailing text after the sixth octet yields null.
-                                    if ((aMacAddress[5] = (byte) oParser.ReadHex (true)) < 0xFF &&
+                                    if ((aMacAddress[5] = (byte) oParser.ReadHex (true)) <= 0xFF &&
                                         oParser.Index == sAddress.Length)
                                     {
                                         return aMacAddress;
@@ -220,9 +219,9 @@ namespace melriFen
         {
             // The version is read but not checked, since only version 1 exists for this container.
             byte uVersion = info.GetByte ("MacAddress.Version");
-            // After deserialization the type reports byte[], unlike the string type set by the
-            // other constructors.
-            m_tType = typeof(byte[]);
+            // The type reports string, as the other constructors set it, since Value formats the
+            // bytes as text.
+            m_tType = typeof(string);
 	    m_oValue = ((byte[])info.GetValue ("Value", typeof (byte[])));
         }
 
