@@ -4,7 +4,7 @@ namespace briveRio.Dialogs
 {
 	/// <summary>
 	/// A host by IP address and computer name. The settings store the selected host as the fuller
-	/// HostData of DeviceListDialog.xaml.cs.
+	/// HostData.
 	/// </summary>
 	[Serializable]
 	public sealed class HostDialogData
