@@ -112,7 +112,7 @@ namespace melriFen
                     clsid.uHardwareID = GetPropertyValueOrDefault<byte>("Hardware ID", 0);
                     clsid.uHardwareRevision = GetPropertyValueOrDefault<byte>("Hardware Revision", 0);
                     clsid.uSoftwareID = GetPropertyValueOrDefault<byte>("Software ID", 0);
-                    clsid.uControls = GetPropertyValueOrDefault<ushort>("Controls", (ushort)(0));
+                    clsid.uControls = GetPropertyValueOrDefault<ushort>("Controls", 0);
                 }
                 return clsid;
 			}
@@ -122,7 +122,7 @@ namespace melriFen
         {
             get
             {
-                return (!m_bVirtual) ? GetPropertyValueOrDefault<byte>("ID", (byte)(0)) : (byte)0;
+                return (!m_bVirtual) ? GetPropertyValueOrDefault<byte>("ID", 0) : (byte)0;
             }
         }
 
@@ -140,7 +140,7 @@ namespace melriFen
         {
             get
             {
-                return (byte[])GetPropertyValueOrDefault<byte[]>("Mac Address", null);
+                return GetPropertyValueOrDefault<byte[]>("Mac Address", null);
             }
         }
 
@@ -194,7 +194,7 @@ namespace melriFen
         {
 			get
 			{
-                return GetPropertyValueOrDefault<ushort>("Options", (ushort)0);
+                return GetPropertyValueOrDefault<ushort>("Options", 0);
 			}
 			set
 			{
@@ -395,12 +395,12 @@ namespace melriFen
 
                 m_aProperties = new PropertyDescriptorCollection(null);
 
-                talronorProperty mac = new talronorProperty(this, (byte)7, (byte)6, aMacAddress);
+                talronorProperty mac = new talronorProperty(this, 7, talronorProperty.DISCOVER_TypeMacAddress, aMacAddress);
                 mac.SetReadOnly(true);
                 mac.SetCategory("Network");
                 m_aProperties.Add(mac);
 
-                talronorProperty ip = new talronorProperty(this, (byte)8, (byte)5, ipAddress);
+                talronorProperty ip = new talronorProperty(this, 8, talronorProperty.DISCOVER_TypeIPAddress, ipAddress);
                 ip.SetReadOnly(true);
                 ip.SetCategory("Network");
                 m_aProperties.Add(ip);
@@ -408,13 +408,13 @@ namespace melriFen
                 string[] names = oKey.GetValueNames();
                 foreach (string sValueName in names)
                 {
-                    byte uDataType = (byte)0;
+                    byte uDataType = 0;
                     object oValue = oKey.GetValue(sValueName);
 
                     switch (oKey.GetValueKind(sValueName))
                     {
                         case RegistryValueKind.DWord:
-                            uDataType = (byte)3;
+                            uDataType = talronorProperty.DISCOVER_TypeDword;
                             // A registry DWORD comes back boxed as int. It is unboxed to int
                             // first, then converted to uint, because unboxing directly to uint
                             // would throw.
@@ -422,7 +422,7 @@ namespace melriFen
                             break;
                         case RegistryValueKind.String:
                         case RegistryValueKind.ExpandString:
-                            uDataType = (byte)4;
+                            uDataType = talronorProperty.DISCOVER_TypeString;
                             break;
                         default:
                             break;
@@ -432,7 +432,7 @@ namespace melriFen
                     // skipped.
                     if (uDataType != 0)
                     {
-                        talronorProperty p = new talronorProperty(this, (byte)253, uDataType, oValue);
+                        talronorProperty p = new talronorProperty(this, talronorProperty.FIELD_Virtual, uDataType, oValue);
                         p.SetName(sValueName);
                         p.SetCategory("Registry");
                         p.SetReadOnly(true);
@@ -448,7 +448,7 @@ namespace melriFen
 
         private void InsertOnlineProperty(bool bVirtual)
         {
-            talronorProperty p = new talronorProperty(this, (byte)253, (byte)4, bVirtual ? "Offline" : "Online");
+            talronorProperty p = new talronorProperty(this, talronorProperty.FIELD_Virtual, talronorProperty.DISCOVER_TypeString, bVirtual ? "Offline" : "Online");
             p.SetName("Detection State");
             p.SetCategory(talronorProperty.WellKnownCategories[5]);
             p.SetReadOnly(true);
@@ -782,15 +782,13 @@ namespace melriFen
             {
                 CLSID oClsid = Clsid;
 
-                string[] aSoftwareNames = s_aSoftwareNames;
-
                 string sSw;
                 // uSoftwareID is 1-based into s_aSoftwareNames. Zero or any id past the table, for
                 // example id 6 with five names, maps to "Unknown".
                 if (oClsid.uSoftwareID == 0 || oClsid.uSoftwareID >= s_aSoftwareNames.Length + 1)
                     sSw = Resources.Strings["Unknown"];
                 else
-                    sSw = aSoftwareNames[oClsid.uSoftwareID - 1];
+                    sSw = s_aSoftwareNames[oClsid.uSoftwareID - 1];
 
                 string sFormat = Resources.Strings["PanelDescription"];
                 sDescription = string.Format(sFormat,
@@ -854,16 +852,16 @@ namespace melriFen
                         {
                             byte[] aEnvelope = m_oDiscovery.EnvelopeRequest(
                                 uTransactionID,
-                                (byte)7,
+                                talronorDevicesDiscovery.DISCOVER_SetProperties,
                                 aMacAddress,
-                                oFrame, (ushort)oFrame.Length, (ushort)1);
+                                oFrame, (ushort)oFrame.Length, talronorDevicesDiscovery.DISCOVER_FlagNoBroadcast);
                             m_oDiscovery.SendCommand(uTransactionID, aEnvelope, false, this.IPAddress);
                         }
                         else
                         {
                             byte[] aEnvelope = m_oDiscovery.EnvelopeRequest(
                                 uTransactionID,
-                                (byte)7,
+                                talronorDevicesDiscovery.DISCOVER_SetProperties,
                                 aMacAddress,
                                 oFrame, (ushort)oFrame.Length);
                             m_oDiscovery.SendCommand(uTransactionID, aEnvelope);
@@ -891,7 +889,7 @@ namespace melriFen
                 
                 byte[] aEnvelope = m_oDiscovery.EnvelopeRequest(
                     uTransactionID,
-                    (byte)6,
+                    talronorDevicesDiscovery.DISCOVER_SetMac,
                     pMac,
                     aMacAddress, (ushort)6);
                 m_oDiscovery.SendCommand(uTransactionID, aEnvelope);
@@ -911,7 +909,7 @@ namespace melriFen
 
                 byte[] aEnvelope = m_oDiscovery.EnvelopeRequest(
                     uTransactionID,
-                    (byte)9,
+                    talronorDevicesDiscovery.DISCOVER_ResetDevice,
                     pMac);
 
                 if (m_bNoBroadcast)
@@ -933,7 +931,7 @@ namespace melriFen
 				// Detect command requires a MAC address
                 byte[] aEnvelope = m_oDiscovery.EnvelopeRequest(
                     uTransactionID,
-                    (byte)1,
+                    talronorDevicesDiscovery.DISCOVER_Detect,
                     pMac);
 
                 m_oDiscovery.SendCommand(uTransactionID, aEnvelope);

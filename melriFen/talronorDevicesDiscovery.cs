@@ -529,17 +529,16 @@ namespace melriFen
 					{
 						using ( MemoryStream stream = new MemoryStream(state.RxBuffer, 0, size, false) )
 						{
-							using ( BinaryReader reader = new BinaryReader(stream, System.Text.Encoding.GetEncoding( 1252 ) ))
+							using ( BinaryReader reader = new BinaryReader(stream, System.Text.Encoding.GetEncoding( talronorValueHolder_TextC0.kCp1252_ANSI_LATIN_1 ) ))
 							{
 								byte protocolVersion = 0;
 								if ( IsValidResponse( reader, size, ref protocolVersion ))
 								{
 									UInt16 flags = reader.ReadUInt16();
 
-									// A reply with the no-broadcast flag set carries a full device
-									// description; any other reply is a property update whose first
-									// property names the device.
-									if ( 0 != (flags & talronorDevicesDiscovery.DISCOVER_FlagNoBroadcast) )
+									// A complete package carries a full device description; any other
+									// reply is a property update whose first property names the device.
+									if ( 0 != (flags & DISCOVER_PackageComplete) )
 									{
 										talronorDevice device = null;
 										try
@@ -582,7 +581,7 @@ namespace melriFen
 
 										if (prop != null) {
 											if (prop.Name == "Mac Address")
-												state.Parent.UpdateDevice( (byte[])prop.NativeValue, reader, (0 != (flags & talronorDevicesDiscovery.DISCOVER_FlagNewResponsePort)) );
+												state.Parent.UpdateDevice( (byte[])prop.NativeValue, reader, (0 != (flags & DISCOVER_PackageTypeInfo)) );
 										}
 									}
 								}

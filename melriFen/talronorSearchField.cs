@@ -63,7 +63,7 @@ namespace melriFen
 				// '!' to negate your search
 				// '*' to do a substring search
 
-				string sTemp = (string)m_sValue.Clone();
+				string sTemp = m_sValue;
 				// Rebuilt as optional '!' then optional '*' then the text; for example " ! * Foo "
 				// becomes "!*foo". A '!' after the '*' is kept as literal text.
 				m_sValue = "";
@@ -95,7 +95,7 @@ namespace melriFen
 			bool bMatch = false;
 			bool bNOT = false;
 
-			string sMask = (string)m_sValue.Clone();
+			string sMask = m_sValue;
 
 			// An empty mask matches everything, including null.
 			if (m_sValue.Length==0) return true;

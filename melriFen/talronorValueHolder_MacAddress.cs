@@ -50,8 +50,7 @@ namespace melriFen
             {
                 // The getter assumes at least six bytes; a null or shorter array throws instead of
                 // returning a value.
-                byte[] aMacAddress = (byte[]
-                ) m_oValue;
+                byte[] aMacAddress = (byte[]) m_oValue;
                 // Six bytes 00 13 16 0A 0B 0C format as "00-13-16-0A-0B-0C", two uppercase hex
                 // digits each.
                 return string.Format("{0:X2}-{1:X2}-{2:X2}-{3:X2}-{4:X2}-{5:X2}",
@@ -93,8 +92,7 @@ namespace melriFen
         public override void Write (BinaryWriter oWriter)
         {
             // Write copies the first six bytes only and throws if the array holds fewer.
-            byte[] aBytes = (byte[]
-            ) m_oValue;
+            byte[] aBytes = (byte[]) m_oValue;
             for (int iByte = 0; iByte < 6; ++iByte)
             {
                 oWriter.Write (aBytes[iByte]);
