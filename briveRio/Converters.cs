@@ -101,16 +101,16 @@ namespace briveRio
                 var deviceClsid = values[0] as melriFen.talronorDevice.CLSID;
                 if (null != deviceClsid)
                 {
-                    byte deviceclsid = deviceClsid.uSoftwareID;
+                    byte imageIndex = deviceClsid.uSoftwareID;
                     // Software IDs from 1 to Count-1 are shifted up by one because slot 1 is taken
                     // by the flagged case. Software ID 3 gives image 4.
-                    if (deviceclsid < Utils.DeviceIcons.DeviceImages.Count && deviceclsid > 0)
+                    if (imageIndex < Utils.DeviceIcons.DeviceImages.Count && imageIndex > 0)
                     {
-                        deviceclsid++;
+                        imageIndex++;
                     }
                     else
                     {
-                        deviceclsid = 0;
+                        imageIndex = 0;
                         // Hardware ID 0x80 with a software ID outside that range gets fixed slots
                         // 9, 10 or 11.
                         if (deviceClsid.uHardwareID == 0x80)
@@ -119,13 +119,13 @@ namespace briveRio
                             switch (deviceClsid.uSoftwareID)
                             {
                                 case 0x10:
-                                    deviceclsid = 9;
+                                    imageIndex = 9;
                                     break;
                                 case 0x11:
-                                    deviceclsid = 10;
+                                    imageIndex = 10;
                                     break;
                                 case 0x1B:
-                                    deviceclsid = 11;
+                                    imageIndex = 11;
                                     break;
                             }
                         }
@@ -133,8 +133,8 @@ namespace briveRio
 
                     // A shifted ID can equal Count, and the fixed slots can exceed the list; both
                     // then fall through to image 0.
-                    if (deviceclsid > 0 && deviceclsid < Utils.DeviceIcons.DeviceImages.Count)
-                        return Utils.DeviceIcons.DeviceImages[deviceclsid];
+                    if (imageIndex > 0 && imageIndex < Utils.DeviceIcons.DeviceImages.Count)
+                        return Utils.DeviceIcons.DeviceImages[imageIndex];
                 }
             }
 
@@ -248,7 +248,7 @@ namespace briveRio
                 talronorProperty prop = device.Data.GetProperty(propertyName);
                 if (prop != null)
                 {
-                    object pValue = ((PropertyDescriptor)prop).GetValue(null);
+                    object pValue = prop.GetValue(null);
                     return pValue.ToString();
                 }
             }

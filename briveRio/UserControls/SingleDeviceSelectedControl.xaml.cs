@@ -9,7 +9,6 @@ using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
 using briveRio.Utils;
-using Filter=Microsoft.Win32.OpenFileDialog;
 using melriFen;
 
 using System.ComponentModel;
@@ -399,8 +398,7 @@ namespace briveRio.UserControls
         private void importButton_Click(object sender, RoutedEventArgs e)
         {
 
-            // Filter is an alias for OpenFileDialog.
-            var openFileDialog = new Filter { CheckPathExists = true, CheckFileExists = true, Multiselect = false, Filter = "XML Files|*.xml|All Files|*.*" };
+            var openFileDialog = new Microsoft.Win32.OpenFileDialog { CheckPathExists = true, CheckFileExists = true, Multiselect = false, Filter = "XML Files|*.xml|All Files|*.*" };
 
             if (openFileDialog.ShowDialog() == true)
             {
